@@ -13,6 +13,8 @@ using iText.Commons.Bouncycastle.Cert.Ocsp;
 using iText.Forms.Form.Element;
 using iText.Kernel.Pdf;
 using iText.Signatures;
+using Org.BouncyCastle.Asn1;
+using Cms = Org.BouncyCastle.Asn1.Cms;
 using Microsoft.Win32.SafeHandles;
 using System.Runtime.InteropServices;
 
@@ -50,24 +52,26 @@ app.MapPost("/api/sign", (PedidoAssinatura request) =>
 
         using var rsa = ObterChaveRsaSegura(certificado, out var safeHandle);
         if (rsa == null) return Results.BadRequest("A chave RSA não é nativa do Windows.");
+        using var handleChave = safeHandle;
 
-        byte[] assinaturaRaw = RsaSignHashRawBCrypt(safeHandle!, hashBytes, algoritmoHash);
+        // Atributos assinados: o messageDigest é o hash recebido do cliente; a chave assina o hash dos atributos
+        var algoritmoDigest = new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier(new Oid(algoritmoHash).Value), DerNull.Instance);
+        var atributos = new DerSet(
+            new Cms.Attribute(Cms.CmsAttributes.ContentType, new DerSet(Cms.CmsObjectIdentifiers.Data)),
+            new Cms.Attribute(Cms.CmsAttributes.SigningTime, new DerSet(new Cms.Time(DateTime.UtcNow))),
+            new Cms.Attribute(Cms.CmsAttributes.MessageDigest, new DerSet(new DerOctetString(hashBytes))),
+            new Cms.Attribute(new DerObjectIdentifier("1.3.6.1.5.5.7.48.1.2"), new DerSet(new DerOctetString(Array.Empty<byte>()))));
 
-        // Constrói o Envelope PKCS#7
-        var content = new System.Security.Cryptography.Pkcs.ContentInfo(new Oid("1.2.840.113549.1.7.1"), Array.Empty<byte>());
-        var signedCms = new System.Security.Cryptography.Pkcs.SignedCms(content, detached: true);
+        byte[] assinaturaRaw = RsaSignHashRawBCrypt(safeHandle!, CryptographicOperations.HashData(new HashAlgorithmName(algoritmoHash), atributos.GetDerEncoded()), algoritmoHash);
 
-        var signer = new System.Security.Cryptography.Pkcs.CmsSigner(certificado)
-        {
-            IncludeOption = X509IncludeOption.WholeChain,
-            DigestAlgorithm = new System.Security.Cryptography.Oid(algoritmoHash)
-        };
-
-        signer.SignedAttributes.Add(new System.Security.Cryptography.Pkcs.Pkcs9SigningTime());
-        signer.SignedAttributes.Add(new System.Security.Cryptography.AsnEncodedData(new Oid("1.3.6.1.5.5.7.48.1.2"), new byte[] { 0x04, 0x00 }));
-
-        signedCms.ComputeSignature(signer, silent: true);
-        byte[] pkcs7Bytes = signedCms.Encode();
+        // Constrói o Envelope PKCS#7 destacado com a cadeia inteira e a assinatura da chave
+        using var chain = new X509Chain();
+        chain.Build(certificado);
+        var cadeia = chain.ChainElements.Select(e => Org.BouncyCastle.Asn1.X509.X509CertificateStructure.GetInstance(e.Certificate.RawData)).ToArray();
+        var signerInfo = new Cms.SignerInfo(new Cms.SignerIdentifier(new Cms.IssuerAndSerialNumber(cadeia[0].Issuer, cadeia[0].SerialNumber)), algoritmoDigest, atributos,
+            new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.RsaEncryption, DerNull.Instance), new DerOctetString(assinaturaRaw), null);
+        byte[] pkcs7Bytes = new Cms.ContentInfo(Cms.CmsObjectIdentifiers.SignedData, new Cms.SignedData(new DerSet(algoritmoDigest),
+            new Cms.ContentInfo(Cms.CmsObjectIdentifiers.Data, null), new DerSet(cadeia), null, new DerSet(signerInfo))).GetDerEncoded();
         int bytesRemovidos = 4936 - pkcs7Bytes.Length;
 
         // Lê o certificado da carteira
@@ -90,7 +94,7 @@ app.MapPost("/api/sign", (PedidoAssinatura request) =>
         else
             Console.WriteLine("❌ Campo Subject Info Access (SIA) NÃO encontrado.");
 
-        Console.WriteLine($"Chain Status: {signer.Certificate!.Verify()}");
+        Console.WriteLine($"Chain Status: {certificado.Verify()}");
         Console.WriteLine("=============================\n");
 
         return Results.Ok(new { 
