@@ -154,7 +154,7 @@ app.MapPost("/api/sign/certify-pdf", (PedidoAssinaturaPdf request) =>
         if (certificado == null) return Results.BadRequest("Certificado não encontrado.");
 
         var pdfBytes = Convert.FromBase64String(request.PdfBase64);
-        var chain = new X509Chain();
+        using var chain = new X509Chain();
         chain.Build(certificado);
         
         string algoritmoHash = string.IsNullOrWhiteSpace(request.AlgoritmoHash) ? "SHA256" : request.AlgoritmoHash;
@@ -421,6 +421,8 @@ internal class X509Certificate2ExternalSignature : IExternalSignature
         byte[] hashBytes = hasher.GetHashAndReset();
 
         using var rsa = Program.ObterChaveRsaSegura(this._certificadoCsp, out var safeHandle);
+        if (rsa == null) throw new Exception("A chave RSA não é nativa do Windows.");
+        using var handleChave = safeHandle;
         return Program.RsaSignHashRawBCrypt(safeHandle!, hashBytes, this._hashAlgorithm);
     }
 }

@@ -151,6 +151,6 @@ public class AgenteTests(Agente agente) : IClassFixture<Agente>
         var (_, corpo) = await Post("/api/sign/certify-pdf", PedidoPdf(Impressao, pdf));
         Assert.True(agente.ConsoleMostra("❌ Fonte incompatível ignorada: /Symbol"));
         Assert.True(agente.ConsoleMostra("usando a fonte: roboto"));
-        Assert.Contains("ncrypt", corpo.GetString());
+        Assert.Equal("Erro na certificação PAdES: A chave RSA não é nativa do Windows.", corpo.GetString());
     }
 }
