@@ -208,10 +208,11 @@ app.MapPost("/api/sign/certify-pdf", (PedidoAssinaturaPdf request) =>
 
         try 
         {
-            var nomesFontesResources = recursos.GetResource(iText.Kernel.Pdf.PdfName.Font).KeySet();
-            foreach (var nomeFonte in nomesFontesResources)
+            var fontesResources = recursos.GetResource(iText.Kernel.Pdf.PdfName.Font);
+            foreach (var nomeFonte in fontesResources.KeySet())
             {
-                string nomeOriginal = nomeFonte.ToString();
+                // A chave do recurso é só um apelido (ex: /F1); o nome real está no /BaseFont da fonte
+                string nomeOriginal = (fontesResources.GetAsDictionary(nomeFonte)?.GetAsName(iText.Kernel.Pdf.PdfName.BaseFont) ?? nomeFonte).ToString();
                 
                 // BLACKLIST: Remove a fonte Symbol injetada pelo Google Docs que não suporta acentuação
                 if (nomeOriginal.Contains("Symbol", StringComparison.OrdinalIgnoreCase) ||

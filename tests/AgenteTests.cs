@@ -147,7 +147,9 @@ public class AgenteTests(Agente agente) : IClassFixture<Agente>
     [Fact]
     public async Task CertifyPdf_IgnoraSymbolEscolheRobotoEChegaAAssinatura()
     {
-        var pdf = Pdf(fontes: "/Symbol 4 0 R /AAAAAB+Roboto-Regular 4 0 R");
+        // Como nos PDFs reais, as chaves dos recursos são apelidos e o nome da fonte está no /BaseFont.
+        var pdf = Pdf(fontes: "/F1 << /Type /Font /Subtype /Type1 /BaseFont /Symbol >> /F2 5 0 R",
+            extra: "<< /Type /Font /Subtype /TrueType /BaseFont /AAAAAB+Roboto-Regular >>");
         var (_, corpo) = await Post("/api/sign/certify-pdf", PedidoPdf(Impressao, pdf));
         Assert.True(agente.ConsoleMostra("❌ Fonte incompatível ignorada: /Symbol"));
         Assert.True(agente.ConsoleMostra("usando a fonte: roboto"));

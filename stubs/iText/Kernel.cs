@@ -17,7 +17,10 @@ namespace iText.Kernel.Geom
 
 namespace iText.Kernel.Pdf
 {
-    public class PdfName(string nome) : Itsp.PdfName(nome);
+    public class PdfName(string nome) : Itsp.PdfName(nome)
+    {
+        public static readonly Itsp.PdfName BaseFont = Basefont;
+    }
 
     public class PdfReader(Stream entrada) : IDisposable
     {
@@ -42,6 +45,8 @@ namespace iText.Kernel.Pdf
     {
         public bool ContainsKey(PdfName chave) => dicionario.Contains(chave);
         public ICollection<Itsp.PdfName> KeySet() => dicionario.Keys;
+        public PdfDictionary? GetAsDictionary(Itsp.PdfName chave) => dicionario.GetAsDict(chave) is { } valor ? new(valor) : null;
+        public Itsp.PdfName? GetAsName(Itsp.PdfName chave) => dicionario.GetAsName(chave);
     }
 
     public class PdfPage(Itsp.PdfReader leitor, int numero)
