@@ -19,7 +19,7 @@ using Microsoft.Win32.SafeHandles;
 using System.Runtime.InteropServices;
 
 // ========================================================
-// 2. PROGRAMA PRINCIPAL
+// PROGRAMA PRINCIPAL
 // ========================================================
 var builder = WebApplication.CreateBuilder(args);
 
@@ -368,7 +368,7 @@ partial class Program
 }
 
 // ========================================================
-// 1. MODELOS DE DADOS (Contratos JSON da API)
+// MODELOS DE DADOS (Contratos JSON da API)
 // ========================================================
 record PedidoAssinatura(string Thumbprint, string HashBase64, string AlgoritmoHash);
 record PedidoInfoPdf(string PdfBase64);
