@@ -208,11 +208,11 @@ app.MapPost("/api/sign/certify-pdf", (PedidoAssinaturaPdf request) =>
 
         try 
         {
-            var fontesResources = recursos.GetResource(iText.Kernel.Pdf.PdfName.Font);
+            var fontesResources = recursos.GetResource(PdfName.Font);
             foreach (var nomeFonte in fontesResources.KeySet())
             {
                 // A chave do recurso é só um apelido (ex: /F1); o nome real está no /BaseFont da fonte
-                string nomeOriginal = (fontesResources.GetAsDictionary(nomeFonte)?.GetAsName(iText.Kernel.Pdf.PdfName.BaseFont) ?? nomeFonte).ToString();
+                string nomeOriginal = (fontesResources.GetAsDictionary(nomeFonte)?.GetAsName(PdfName.BaseFont) ?? nomeFonte).ToString();
                 
                 // BLACKLIST: Remove a fonte Symbol injetada pelo Google Docs que não suporta acentuação
                 if (nomeOriginal.Contains("Symbol", StringComparison.OrdinalIgnoreCase) ||
@@ -264,10 +264,9 @@ app.MapPost("/api/sign/certify-pdf", (PedidoAssinaturaPdf request) =>
             Console.WriteLine($"--> Fontes consolidadas (sem a Symbol): {string.Join(", ", fontesFinais)}");
             Console.WriteLine($"✅ Sucesso! Injetando texto no PDF usando a fonte: {fontesFinais[0]}");
             
-            var paragrafo = new iText.Layout.Element.Paragraph(textoParaAssinar);
-            paragrafo.SetFontFamily(fontesFinais); 
-            paragrafo.SetFontSize(6);
-            paragrafoVisual = paragrafo;
+            paragrafoVisual = new iText.Layout.Element.Paragraph(textoParaAssinar);
+            paragrafoVisual.SetFontFamily(fontesFinais); 
+            paragrafoVisual.SetFontSize(6);
         }
         Console.WriteLine("========================================================\n");
 
@@ -288,7 +287,7 @@ app.MapPost("/api/sign/certify-pdf", (PedidoAssinaturaPdf request) =>
             .SetSignatureAppearance(apearance);
 
         var parser = new Org.BouncyCastle.X509.X509CertificateParser();
-        var cadeia = chain.ChainElements.Cast<X509ChainElement>()
+        var cadeia = chain.ChainElements
             .Select(e => (iText.Commons.Bouncycastle.Cert.IX509Certificate)new iText.Bouncycastle.X509.X509CertificateBC(parser.ReadCertificate(e.Certificate.RawData)))
             .ToArray();
 
