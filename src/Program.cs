@@ -270,11 +270,11 @@ app.MapPost("/api/sign/certify-pdf", (PedidoAssinaturaPdf request) =>
         }
         Console.WriteLine("========================================================\n");
 
-        var apearance = new SignatureFieldAppearance("Assinatura");
+        var appearance = new SignatureFieldAppearance("Assinatura");
         if (paragrafoVisual != null)
-            apearance.SetContent(new iText.Layout.Element.Div().Add(paragrafoVisual));
+            appearance.SetContent(new iText.Layout.Element.Div().Add(paragrafoVisual));
         else
-            apearance.SetContent(textoParaAssinar);
+            appearance.SetContent(textoParaAssinar);
 
         var signerProperties = new SignerProperties()
             .SetFieldName("Assinatura")
@@ -284,7 +284,7 @@ app.MapPost("/api/sign/certify-pdf", (PedidoAssinaturaPdf request) =>
             .SetPageRect(new iText.Kernel.Geom.Rectangle(request.Area.X, request.Area.Y, request.Area.Largura, request.Area.Altura))
             .SetSignatureCreator("Assinador Desktop OBDETIA")
             .SetCertificationLevel(1) // 🛡️ 1 = DocMDP (Proteção Governo)
-            .SetSignatureAppearance(apearance);
+            .SetSignatureAppearance(appearance);
 
         var parser = new Org.BouncyCastle.X509.X509CertificateParser();
         var cadeia = chain.ChainElements
@@ -401,12 +401,12 @@ internal static class NCryptInterop
 
 internal class X509Certificate2ExternalSignature : IExternalSignature
 {
-    private readonly X509Certificate2 _certificadoCsp;
+    private readonly X509Certificate2 _certificado;
     private readonly string _hashAlgorithm;
 
-    public X509Certificate2ExternalSignature(X509Certificate2 certificadoCsp, string hashAlgorithm)
+    public X509Certificate2ExternalSignature(X509Certificate2 certificado, string hashAlgorithm)
     {
-        _certificadoCsp = certificadoCsp;
+        _certificado = certificado;
         _hashAlgorithm = hashAlgorithm.ToUpper();
     }
 
@@ -420,7 +420,7 @@ internal class X509Certificate2ExternalSignature : IExternalSignature
         hasher.AppendData(messageSignatureBytes);
         byte[] hashBytes = hasher.GetHashAndReset();
 
-        using var rsa = Program.ObterChaveRsaSegura(this._certificadoCsp, out var safeHandle);
+        using var rsa = Program.ObterChaveRsaSegura(this._certificado, out var safeHandle);
         if (rsa == null) throw new Exception("A chave RSA não é nativa do Windows.");
         using var handleChave = safeHandle;
         return Program.RsaSignHashRawBCrypt(safeHandle!, hashBytes, this._hashAlgorithm);
